@@ -44,7 +44,7 @@ public sealed class LauncherTests
             using (var form = new LauncherForm())
             {
                 form.Show();
-                WaitFor(() => Field<Button>(form, "refresh").Enabled && !Field<bool>(form, "busy"));
+                WaitFor(() => !Field<bool>(form, "busy") && State(form).Length > 0);
                 test(form);
                 form.Close();
             }
@@ -57,9 +57,9 @@ public sealed class LauncherTests
         return Field<Label>(form, "state").Text;
     }
 
-    private byte[] StubCertificate()
+    private byte[] Der(string certificate)
     {
-        return feed.Run("openssl", "x509 -in stubs/game-server.crt -outform DER");
+        return feed.Run("openssl", "x509 -in " + certificate + " -outform DER");
     }
 
     private static string CertificatePath()
@@ -106,7 +106,7 @@ public sealed class LauncherTests
             Assert.Equal("localhost", game.StartInfo.EnvironmentVariables["FEMUR_LAUNCHER_SERVER"]);
             Assert.Equal("25112", game.StartInfo.EnvironmentVariables["FEMUR_LAUNCHER_GAME_PORT"]);
             Assert.Equal("25113", game.StartInfo.EnvironmentVariables["FEMUR_LAUNCHER_ACCOUNT_PORT"]);
-            Assert.Equal(StubCertificate(), File.ReadAllBytes(CertificatePath()));
+            Assert.Equal(Der("stubs/game-server.crt"), File.ReadAllBytes(CertificatePath()));
             WaitFor(() => State(form) == "Game closed. Check for updates before playing again.");
             Assert.Equal(0, game.ExitCode);
             Assert.False(Field<Button>(form, "play").Enabled);
@@ -121,7 +121,7 @@ public sealed class LauncherTests
         byte[] forged = (byte[])good.Clone();
         forged[forged.Length - 3] = (byte)(forged[forged.Length - 3] == 'A' ? 'B' : 'A');
         Assert.Equal("Release signature verification failed.", Assert.Throws<InvalidDataException>(() => Updater.Parse(forged)).Message);
-        Assert.Equal("Invalid signed manifest.", Assert.Throws<InvalidDataException>(() => Updater.Parse(Concat(good, "x\n"))).Message);
+        Assert.Equal("Invalid signed manifest.", Assert.Throws<InvalidDataException>(() => Updater.Parse(System.Text.Encoding.ASCII.GetBytes(System.Text.Encoding.ASCII.GetString(good) + "x\n"))).Message);
         foreach (string payload in new[]
         {
             "FEMUR-LINUX-X64-V1\n1\n10\n" + hash,
@@ -133,13 +133,6 @@ public sealed class LauncherTests
             "FEMUR-WINDOWS-X64-V1\n1\n10\n" + hash + "\n",
         })
             Assert.Equal("Invalid release metadata.", Assert.Throws<InvalidDataException>(() => Updater.Parse(feed.Envelope(payload))).Message);
-    }
-
-    private static byte[] Concat(byte[] first, string second)
-    {
-        var all = new List<byte>(first);
-        all.AddRange(System.Text.Encoding.ASCII.GetBytes(second));
-        return all.ToArray();
     }
 
     [Fact]
@@ -196,7 +189,7 @@ public sealed class LauncherTests
         DateTime written = File.GetLastWriteTimeUtc(path);
         Updater.InstallGameCertificate();
         Assert.Equal(written, File.GetLastWriteTimeUtc(path));
-        byte[] other = feed.Run("openssl", "x509 -in stubs/feed.crt -outform DER");
+        byte[] other = Der("stubs/feed.crt");
         File.WriteAllBytes(path, other);
         Assert.Equal("Existing game certificate differs. Contact the administrator.", Assert.Throws<InvalidDataException>(() => Updater.InstallGameCertificate()).Message);
         Assert.Equal(other, File.ReadAllBytes(path));
