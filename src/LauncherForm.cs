@@ -85,6 +85,7 @@ internal sealed class LauncherForm : Form
                 info.EnvironmentVariables.Remove("FEMUR_LAUNCHER_GAME_PORT");
                 info.EnvironmentVariables.Remove("FEMUR_LAUNCHER_ACCOUNT_PORT");
             }
+            game?.Dispose();
             game = Process.Start(info);
             if (game == null) throw new IOException("Game did not start.");
             game.EnableRaisingEvents = true;
