@@ -48,8 +48,7 @@ internal sealed class LauncherForm : Form
         busy = true; ready = null; play.Enabled = refresh.Enabled = false; progress.Value = 0;
         try
         {
-            Func<Release> work = () => Updater.Update(Report, ReportProgress);
-            ready = await Task.Run(work);
+            ready = await Task.Run(() => Updater.Update(Report, ReportProgress));
             version.Text = "Release " + ready.Number;
             state.Text = ready.CleanupPending ? "Ready to play. Some old files will be cleaned up on the next check." : "Up to date. Ready to play.";
             progress.Value = 100;
